@@ -3,7 +3,6 @@ using ifapp.Game.Input;
 using ifapp.Game.Scenes;
 using ifapp.Game.UI.Common;
 using Lowiro.UI.Projection;
-using Unity.Mathematics;
 using UnityEngine;
 
 namespace InFalsusMod.Potential;

@@ -53,3 +53,13 @@ internal static class CommunityConstants
         _ => 0
     };
 }
+
+/// <summary>
+/// Where chart constants come from; the settings store the value, and labels follow value order.
+/// </summary>
+internal enum ChartConstantSource
+{
+    OfficialLevel = 0,
+    WelnoRo = 1,
+    DortaNo = 2
+}

@@ -212,3 +212,7 @@ internal static class KeyboardWorkload
     /// </summary>
     internal static double Jack(int gap) => gap < 250 ? .5 * (250.0 / gap - 1) : 0;
 }
+
+internal sealed record WorkloadPoint(double Time, double Cost);
+internal sealed record KeyChoice(int Mask, int[] Holds);
+internal sealed record KeyEvent(int Time, KeyChoice[] Choices);

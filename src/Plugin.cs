@@ -2,14 +2,8 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
-using Game.Common;
-using Game.Data.Common;
-using Game.Data.Music;
-using Game.Data.Notes;
-using Game.Input;
 using ifapp.Game;
 using ifapp.Game.Scenes;
-using ifapp.Game.Ui.Ret;
 using ifapp.Game.Ui.SongSelect;
 using Il2CppInterop.Runtime.Injection;
 using HarmonyLib;
@@ -20,8 +14,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 
 namespace InFalsusMod.Potential;
 

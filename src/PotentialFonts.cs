@@ -2,7 +2,6 @@ namespace InFalsusMod.Potential;
 
 using System.IO;
 using System.Linq;
-using FastText;
 using FastText.Data;
 using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;

@@ -89,7 +89,7 @@ internal sealed class WelnoRoConstants : IDisposable
             using HttpClient client = new() { Timeout = Timeout.InfiniteTimeSpan };
             client.DefaultRequestHeaders.UserAgent.ParseAdd("InFalsus-PotentialSystem/1.0.1");
             client.DefaultRequestHeaders.Accept.ParseAdd("application/vnd.github.raw+json");
-            using HttpResponseMessage response = await client.GetAsync(SourceUrl, HttpCompletionOption.ResponseHeadersRead, timeout.Token).ConfigureAwait(false);
+            using HttpResponseMessage response = await client.GetAsync(Environment.GetEnvironmentVariable("POTENTIAL_WELNORO_URL") ?? SourceUrl, HttpCompletionOption.ResponseHeadersRead, timeout.Token).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
             long? declaredLength = response.Content.Headers.ContentLength;
             // ContentLength may be null, for example with chunked responses, so the read loop
