@@ -46,9 +46,10 @@ namespace UnityEngine
         public static GameObject Instantiate(GameObject original, Transform parent, bool instantiateInWorldSpace)
         {
             var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
-            var copy = Copy(original, parent, map);
+            var copy = Copy(original, null, map);
+            copy.transform.SetParent(parent, false);
             copy.name = original.name + "(Clone)";
-            foreach (var item in map.Values.OfType<Component>().ToArray()) Remap(item, map);
+            foreach (var item in map.Values.OfType<Component>().Where(c => c is not Transform).ToArray()) Remap(item, map);
             foreach (var item in map.Values.OfType<Component>()) item.Cloned();
             return copy;
         }
