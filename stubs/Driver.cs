@@ -243,8 +243,9 @@ namespace StandIn
                 .Where(pair => pair.Key.gameObject.activeInHierarchy && pair.Key.state != _m._dI.Disabled)
                 .Where(pair => pair.Value == null || InputManager.Instance.IsHeadOfStack(pair.Value))
                 .Select(pair => pair.Key).FirstOrDefault();
-            button?.Click();
-            return button != null;
+            if (button is null) return false;
+            button.Click();
+            return true;
         }
 
         /// <summary>A key press with its modifiers, handed to the head of the input stack.</summary>

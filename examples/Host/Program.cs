@@ -84,6 +84,7 @@ while ((input = Console.ReadLine()) != null)
                     // The game sorts again when the difficulty changes.
                     selection.selectedDifficulty = difficulty;
                     selection._Ao();
+                    Console.WriteLine("  order: " + string.Join(", ", selection.songs.Select(song => $"{song.Id} {song.Title}")));
                 }
                 Frames(2);
                 break;
