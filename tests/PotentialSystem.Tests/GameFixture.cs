@@ -1,3 +1,4 @@
+global using Xunit;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using BepInEx;
@@ -6,7 +7,6 @@ using ifapp.Game.Data;
 using ifapp.Game.DataManagement.MusicChart;
 using ifapp.Game.Scenes;
 using ifapp.Game.UI.Settings;
-using InFalsusMod.Potential;
 using StandIn;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -17,18 +17,25 @@ namespace PotentialSystem.Tests;
 internal sealed class Game : IDisposable
 {
     internal static readonly string World = Path.Combine(AppContext.BaseDirectory, "world.json");
-    internal readonly string Temp = Directory.CreateTempSubdirectory("ptt-").FullName;
+    private static readonly string Root = Directory.CreateTempSubdirectory("ptt-").FullName;
+    internal readonly string Temp = Directory.CreateDirectory(Path.Combine(Root, Path.GetRandomFileName())).FullName;
     internal readonly ConcurrentQueue<string> Log = new();
     internal readonly DataAccess Data;
     internal readonly BasePlugin Plugin;
     internal SongSelectScene? Selection;
     internal UiSettingGameplayPanel? Settings;
+    private ResultsScene? results;
     private readonly FileServer? server;
 
-    static Game() => NativeLibrary.SetDllImportResolver(typeof(InFalsusMod.Potential.Plugin).Assembly, (name, _, _) =>
-        name is "user32.dll" or "kernel32.dll" ? NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, "libclipboard.so")) : IntPtr.Zero);
+    static Game()
+    {
+        NativeLibrary.SetDllImportResolver(typeof(InFalsusMod.Potential.Plugin).Assembly, (name, _, _) =>
+            name is "user32.dll" or "kernel32.dll" ? NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, "libclipboard.so")) : IntPtr.Zero);
+        // Background work may still write a cache after a test ends, so the folders go when the process does.
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch (IOException) { } };
+    }
 
-    /// <param name="welnoro">A file served as the remote WelnoRo table; none means a closed local port.</param>
+    /// <param name="welnoro">JSON served as the remote WelnoRo table; none means a closed local port.</param>
     /// <param name="files">Files written under the config folder before the plug-in loads.</param>
     internal Game(string? welnoro = null, params (string Path, string Text)[] files)
     {
@@ -38,7 +45,11 @@ internal sealed class Game : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(Config(path))!);
             File.WriteAllText(Config(path), text);
         }
-        if (welnoro != null) server = new FileServer(welnoro);
+        if (welnoro != null)
+        {
+            File.WriteAllText(Path.Combine(Temp, "welnoro.json"), welnoro);
+            server = new FileServer(Path.Combine(Temp, "welnoro.json"));
+        }
         Environment.SetEnvironmentVariable("POTENTIAL_WELNORO_URL", server?.Url ?? "http://127.0.0.1:9/");
         Driver.SetClipboardFile(Clipboard);
         Data = Driver.LoadWorld(World, Path.Combine(Temp, "game"));
@@ -90,7 +101,9 @@ internal sealed class Game : IDisposable
         else if (Data.playerResults[saved].Score < score) Data.playerResults[saved] = result;
         if (Selection != null) UnityEngine.Object.Destroy(Selection.gameObject);
         Selection = null;
-        Driver.OpenResults(Data, result).Start();
+        if (results != null) UnityEngine.Object.Destroy(results.gameObject);
+        results = Driver.OpenResults(Data, result);
+        results.Start();
         Frames();
     }
 
@@ -120,6 +133,5 @@ internal sealed class Game : IDisposable
         Plugin.Unload();
         Driver.Reset();
         server?.Dispose();
-        try { Directory.Delete(Temp, true); } catch (IOException) { }
     }
 }
