@@ -40,7 +40,6 @@ namespace BepInEx.Logging
         /// <summary>Raised with the level and the message of every line written.</summary>
         public event Action<string, string> LogEvent;
         public void LogInfo(object data) => Write("Info", data);
-        public void LogMessage(object data) => Write("Message", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
         private void Write(string level, object data)

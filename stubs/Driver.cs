@@ -146,7 +146,6 @@ namespace StandIn
         {
             var root = Node("Results", null, new Vector2(1920, 1080));
             var scene = root.gameObject.AddComponent<ResultsScene>();
-            scene.scene = root;
             scene.dataAccess = data;
             scene.result = result;
             scene.scoreText = Text("Results.Score", root.transform, "", 6);

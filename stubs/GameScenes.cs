@@ -197,7 +197,6 @@ namespace ifapp.Game.Scenes
 
     public sealed class ResultsScene : MonoBehaviour
     {
-        public Constrained2D scene;
         public DataAccess dataAccess;
         /// <summary>The finished play.</summary>
         public GameResult result;

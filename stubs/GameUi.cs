@@ -113,11 +113,10 @@ namespace FastText
         public Str.Strings.Localization targetLocalization;
         public DirtyFlags dirtyFlags;
         public FastTextPresentation presention;
-        public AlignmentOptions alignment;
-        public int maxAutoLineBreakPixelWidth;
+        internal AlignmentOptions alignment;
+        internal int maxAutoLineBreakPixelWidth;
 
-        public string Text => text;
-        public Color TextColor => color;
+        internal string Text => text;
         public float FontSize => fontSize;
         public void SetFontFamilyAsset(FastTextFontFamily family) => fontFamilyAsset = family;
         public void SetTextNonLocalized(string value) { text = value ?? ""; dirtyFlags |= DirtyFlags.Text; }
@@ -171,7 +170,7 @@ namespace ifapp.Game.UI.Common
         internal static int Count => next;
         public Constrained2DTransform constrained2DTransform;
         public ushort Id { get; private set; } = ushort.MaxValue;
-        public float alpha = 1;
+        internal float alpha = 1;
         internal override void Cloned() { Id = next++; base.Cloned(); }
 
         public void LayoutIfEnabled() { }
@@ -249,7 +248,7 @@ namespace ifapp.Game.UI.Common
         public float weight, maxForce;
         public bool constrainScrollToBounds;
         public Vector3 _gkb;
-        public Rect bounds;
+        internal Rect bounds;
         public float ContentContainerBoundY { get; set; }
         public void _QTA(Rect value) => bounds = value;
         public void _sTA() => ContentContainerBoundY = bounds.height;
@@ -272,7 +271,7 @@ namespace ifapp.Game.UI
         public Constrained2D line, pipIcon, pipSelectorC2D, self;
         public UIButton pipSelector;
         public BoxCollider boxCollider;
-        public float value = 1, thumb;
+        internal float value = 1, thumb;
         internal _ab changed;
         public void _BE(_ab callback) => changed = callback;
         /// <summary>Sets the shown value, 1 at the top.</summary>

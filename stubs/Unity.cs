@@ -53,13 +53,6 @@ namespace UnityEngine
             foreach (var item in map.Values.OfType<Component>()) item.Cloned();
             return copy;
         }
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
-        {
-            if (original is GameObject gameObject) return (T)(Object)Instantiate(gameObject, parent, instantiateInWorldSpace);
-            var component = (Component)(Object)original;
-            var copy = Instantiate(component.gameObject, parent, instantiateInWorldSpace);
-            return (T)(Object)copy.components[component.gameObject.components.IndexOf(component)];
-        }
         private static GameObject Copy(GameObject source, Transform parent, Dictionary<Object, Object> map)
         {
             var copy = new GameObject(source.name) { layer = source.layer, hideFlags = source.hideFlags };
@@ -153,7 +146,6 @@ namespace UnityEngine
         /// <summary>Runs when the component is added or copied into a new hierarchy.</summary>
         internal virtual void Cloned() => Live.Add(this);
         public T GetComponent<T>() => gameObject.components.OfType<T>().FirstOrDefault();
-        public T[] GetComponents<T>() => gameObject.components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -185,8 +177,6 @@ namespace UnityEngine
     {
         internal readonly List<Transform> children = new();
         public Transform parent { get; private set; }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public Vector3 position { get; set; }
         public Vector3 lossyScale => Vector3.one;
         public void SetParent(Transform value, bool worldPositionStays)
@@ -252,12 +242,10 @@ namespace UnityEngine
             mainTexture = source.mainTexture;
             mainTextureScale = source.mainTextureScale;
             mainTextureOffset = source.mainTextureOffset;
-            color = source.color;
         }
         public Texture mainTexture { get; set; }
         public Vector2 mainTextureScale { get; set; } = Vector2.one;
         public Vector2 mainTextureOffset { get; set; }
-        public Color color { get; set; } = Color.white;
     }
 
     public class Texture : Object
@@ -388,7 +376,6 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new(1, 1, 1, 1);
-        public static Color black => new(0, 0, 0, 1);
         public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
         public static bool operator !=(Color x, Color y) => !(x == y);
         public bool Equals(Color other) => this == other;

@@ -118,7 +118,7 @@ while ((input = Console.ReadLine()) != null)
                 if (selection == null) { Console.WriteLine("  song select is not open"); continue; }
                 Driver.Click("SongSelect.Sort");
                 Frames(1);
-                Console.WriteLine($"  sort: {selection.songSelectSortingButton.button.GetComponentInChildren<FastText.FastText>(true).Text}");
+                Console.WriteLine($"  sort: {Driver.Screen().First(line => line.Name == "SongSelect.Sort.Text").Text}");
                 Console.WriteLine("  order: " + string.Join(", ", selection.songs.Select(song => $"{song.Id} {song.Title}")));
                 break;
             case "play":
