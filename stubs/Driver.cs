@@ -252,9 +252,8 @@ namespace StandIn
         {
             var modifiers = new CurrentKeyboardModifiersState { IsCtrlPressed = ctrl, IsShiftPressed = shift };
             Keyboard.current.shiftKey.isPressed = shift;
-            Keyboard.current.ctrlKey.isPressed = ctrl;
             try { return InputManager.Instance.Head?._OvA(key, Engine.FrameCount / 60.0, ref modifiers) == true; }
-            finally { Keyboard.current.shiftKey.isPressed = Keyboard.current.ctrlKey.isPressed = false; }
+            finally { Keyboard.current.shiftKey.isPressed = false; }
         }
 
         public static void Type(string text)

@@ -423,7 +423,6 @@ namespace UnityEngine.InputSystem
     {
         public static Keyboard current { get; internal set; } = new();
         public KeyControl shiftKey { get; } = new();
-        public KeyControl ctrlKey { get; } = new();
     }
 }
 
