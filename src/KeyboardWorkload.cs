@@ -22,10 +22,10 @@ internal static class KeyboardWorkload
         // Tracks 2 and 3 are the outer keys 0 and 5; only track 1 spans the middle keys 1 to 4.
         if (note.Track is 2 or 3) return [note.Track == 2 ? 0 : 5];
         if (note.Track != 1) return [];
-        // Each key covers a quarter of X. The tiny offset keeps exact boundaries in the lower key:
-        // X 0.25 width 0.5 gives first 1, last 2.
-        var first = (int)Math.Ceiling(note.X * 4 - .00000001);
-        var last = (int)Math.Ceiling((note.X + note.Width) * 4 - .00000001) - 1;
+        // Key k covers the k-th quarter of X. The tiny offsets put a start on a boundary in the
+        // upper key and an end on one in the lower key: X 0.25 width 0.5 gives first 2, last 3.
+        var first = (int)Math.Floor(note.X * 4 + .00000001) + 1;
+        var last = (int)Math.Ceiling((note.X + note.Width) * 4 - .00000001);
         if (first < 1 || last > 4 || first > last) throw new InvalidDataException("地面音符范围超出六键语义。");
         return Enumerable.Range(first, last - first + 1).ToArray();
     }

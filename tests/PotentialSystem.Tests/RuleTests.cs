@@ -88,7 +88,7 @@ public sealed class RuleTests
     {
         var notes = Enumerable.Range(0, 40).Select(i => i % 5 == 4
             ? new ChartNote(5, 4, 1000 + 150 * i, 1400 + 150 * i, 0.2, 0.8, 0.4, 0.3, (uint)(i % 2 * 8))
-            : new ChartNote(1 + i % 2, 1 + i % 3, 1000 + 150 * i, 1000 + 150 * i + i % 2 * 300, .25 + i % 4 * .25, .25 + i % 4 * .25, .25, .25, 0)).ToArray();
+            : new ChartNote(1 + i % 2, 1 + i % 3, 1000 + 150 * i, 1000 + 150 * i + i % 2 * 300, i % 4 * .25, i % 4 * .25, .25, .25, 0)).ToArray();
         using var resource = typeof(Plugin).Assembly.GetManifestResourceStream("PotentialSystem.DortaNoModel.json")!;
         using var bytes = new MemoryStream();
         resource.CopyTo(bytes);
