@@ -16,7 +16,7 @@ public sealed class JobTests
     private const string Cfg = "dortano.infalsus.potentialsystem.cfg";
 
     [Fact]
-    public void J1_Load_wires_the_plugin_in_and_Unload_takes_it_out()
+    public void Load_wires_the_plugin_in_and_Unload_takes_it_out()
     {
         var registry = (HashSet<Type>)typeof(ClassInjector).GetField("registered", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
         lock (registry) registry.Remove(typeof(PotentialInputReceiver));
@@ -38,7 +38,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J2_Song_select_imports_the_records_of_available_charts()
+    public void Song_select_imports_the_records_of_available_charts()
     {
         using var game = new Game();
         game.Data.playerResults.Add(new GameResult { SongId = 6, Difficulty = ChartDifficulty.Forbidden, Score = 9_900_000, ResultClear = ResultClearType.Clear });
@@ -57,7 +57,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J3_Panel_describes_the_selected_chart()
+    public void Panel_describes_the_selected_chart()
     {
         using var game = new Game();
         game.Select(1, 2);
@@ -69,7 +69,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J4_Sort_button_reaches_the_potential_mode_after_the_native_ones()
+    public void Sort_button_reaches_the_potential_mode_after_the_native_ones()
     {
         using var game = new Game();
         var scene = game.Select(1, 2);
@@ -88,7 +88,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J5_Entry_opens_a_searchable_page_that_Escape_closes()
+    public void Entry_opens_a_searchable_page_that_Escape_closes()
     {
         using var game = new Game();
         game.Select(1, 2);
@@ -117,7 +117,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J6_Export_puts_a_B50_bitmap_on_the_clipboard()
+    public void Export_puts_a_B50_bitmap_on_the_clipboard()
     {
         using var game = new Game();
         game.Select(1, 2);
@@ -139,7 +139,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J7_Results_show_the_gain_and_keep_the_better_play()
+    public void Results_show_the_gain_and_keep_the_better_play()
     {
         using var game = new Game();
         game.Select(1, 2);
@@ -159,7 +159,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J8_Settings_entry_switches_the_constant_source()
+    public void Settings_entry_switches_the_constant_source()
     {
         using var game = new Game();
         game.Select(1, 2);
@@ -174,7 +174,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J9_Newer_WelnoRo_table_is_downloaded_and_applied()
+    public void Newer_WelnoRo_table_is_downloaded_and_applied()
     {
         using var game = new Game("""{"1": {"minimal": 3.8, "evolved": 7.6}, "2": {"ultimate": 9.2}}""");
         game.Select(1, 2);
@@ -185,7 +185,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J10_DortaNo_computes_the_charts_its_table_lacks()
+    public void DortaNo_computes_the_charts_its_table_lacks()
     {
         using var game = new Game(null, (Cfg, "[PotentialSystem]\nChartConstantSource = 2\n"));
         game.Select(1, 2);
