@@ -16,15 +16,15 @@ internal static class ChartFeatures {
             ? ChartMotion.TwoHandWindows(notes, events)
             : new List<(int, int)>();
         // Windows are half-open, so an event at exactly Item2 falls outside its window.
-        bool OneHand(int time) => windows.Any(w => w.Item1 <= time && time < w.Item2);
+        bool InTwoHandWindow(int time) => windows.Any(w => w.Item1 <= time && time < w.Item2);
 
         var keyboard = new List<WorkloadPoint>();
-        // This loop splits the events into maximal runs that share the same OneHand state, and
-        // each run is scored by the matching solver.
+        // This loop splits the events into maximal runs that lie all inside or all outside the
+        // two-hand windows, and each run is scored by the matching solver.
         for (var first = 0; first < events.Length; first++) {
-            var group = OneHand(events[first].Time);
+            var group = InTwoHandWindow(events[first].Time);
             var last = first + 1;
-            while (last < events.Length && OneHand(events[last].Time) == group)
+            while (last < events.Length && InTwoHandWindow(events[last].Time) == group)
                 last++;
             keyboard.AddRange(group
                 ? KeyboardWorkload.TwoHands(events.Skip(first).Take(last - first), token)
@@ -48,7 +48,7 @@ internal static class ChartFeatures {
                 // A hold counts only if it starts more than 30 ms before the event and ends more
                 // than 30 ms after it.
                 var simultaneous = ground.Count(h => h.Time < e.Time - 30 && h.End > e.Time + 30);
-                if (simultaneous > 0 && !OneHand(e.Time))
+                if (simultaneous > 0 && !InTwoHandWindow(e.Time))
                     inputs.Add(new WorkloadPoint(e.Time,
                         simultaneous * KeyboardWorkload.Count(e.Choices[0].Mask)));
                 if (e.Choices.Length > 1) // Alternate buttons let each finger choose.
@@ -91,7 +91,7 @@ internal static class ChartFeatures {
             : e.Time / 1000.0 - events[i - 1].Time / 1000.0).ToArray();
         var change = new double[events.Length];
         var rhythm = new double[events.Length];
-        var flicks = keyboard.Select(c => c.Cost).ToArray();
+        var keyCosts = keyboard.Select(c => c.Cost).ToArray();
         for (var i = 1; i < events.Length; i++) {
             token.ThrowIfCancellationRequested();
             if (gaps[i] > 1) continue;
@@ -105,7 +105,7 @@ internal static class ChartFeatures {
                 masks[i - lag].SequenceEqual(masks[i])
                 && gaps[i - lag] <= 1
                 && Math.Abs(gaps[i] - gaps[i - lag]) <= 0.012))
-                flicks[i] *= 0.25;
+                keyCosts[i] *= 0.25;
         }
         var times = events.Select(e => e.Time / 1000.0).ToArray();
         result["press_1s_q90"] = Window(times, pressure, start, duration, 1, 0.9);
@@ -113,7 +113,7 @@ internal static class ChartFeatures {
         result["rhythm_1s_max"] = Window(times, rhythm, start, duration, 1, 1);
         if (difficulty == 1)
             result["discount25_1s_q90"] = Window(
-                times, flicks, start, duration, 1, 0.9);
+                times, keyCosts, start, duration, 1, 0.9);
 
         var sound = times.Concat(ground.Select(n => n.End / 1000.0)).ToArray();
         var opValues = pressure.Concat(
@@ -160,8 +160,8 @@ internal static class ChartFeatures {
         Dictionary<string, double> result, CancellationToken token) {
         var sky = notes.Where(n => n.Type == 5)
             .OrderBy(n => n.Time).ThenBy(n => n.End).ToArray();
-        var jonton = new List<double>();
-        var jitter = new List<double>();
+        var jumpTimes = new List<double>();
+        var jumpCosts = new List<double>();
         var forced = 0.0;
         for (var i = 1; i < sky.Length; i++) {
             var old = sky[i - 1];
@@ -176,12 +176,12 @@ internal static class ChartFeatures {
             // head width, which has a floor of 0.03.
             forced += Math.Max(0,
                 distance - (old.EndWidth + next.Width) / 2) / head;
-            jonton.Add(next.Time / 1000.0);
-            jitter.Add(Math.Log2(1 + distance / head));
+            jumpTimes.Add(next.Time / 1000.0);
+            jumpCosts.Add(Math.Log2(1 + distance / head));
         }
         result["sky_forced_jump"] = forced / duration;
         result["sky_jump_local_4s_max"] = Window(
-            jonton.ToArray(), jitter.ToArray(), start, duration, 4, 1);
+            jumpTimes.ToArray(), jumpCosts.ToArray(), start, duration, 4, 1);
 
         var times = new List<double>();
         var amounts = new List<double>();

@@ -32,7 +32,7 @@ internal static class ChartMotion
         List<(int Start, int End)> windows = [];
         if (events.Length == 0) return windows;
         List<(int Start, int End)> spans = [];
-        double? scratchFinal = null;
+        double? lastSlideEndX = null;
         foreach (ChartNote note in notes.OrderBy(n => n.Time))
         {
             switch (note.Type)
@@ -48,11 +48,11 @@ internal static class ChartMotion
                     break;
                 // A stationary slide counts only when it starts away from where the previous slide
                 // ended. A chained continuation is skipped.
-                case 5 when !scratchFinal.HasValue || Math.Abs(note.X - scratchFinal.Value) > 0.01:
+                case 5 when !lastSlideEndX.HasValue || Math.Abs(note.X - lastSlideEndX.Value) > 0.01:
                     spans.Add((note.Time - 300, note.Time + 200));
                     break;
             }
-            if (note.Type == 5) scratchFinal = note.EndX;
+            if (note.Type == 5) lastSlideEndX = note.EndX;
         }
         List<(int Start, int End)> ordered = spans.OrderBy(s => s.Start).ThenBy(s => s.End).ToList();
         // A zero-length sentinel placed past the last event closes the trailing gap.
@@ -109,9 +109,8 @@ internal static class ChartMotion
         }
         foreach (Flick flick in flicks) constraints.Add(new Constraint(flick.Start, flick.Left, flick.Right, 0.05, true, flick.End, flick.Last));
 
-        // direction holds the end time of the last flick. Slide samples up to that time only move
-        // the hand and add no cost.
-        double current = 0.5, direction = -1;
+        // Slide samples up to the last flick's end only move the hand and add no cost.
+        double current = 0.5, flickEnd = -1;
         double? previousTime = null;
         Constraint hand = null;
         List<WorkloadPoint> points = [];
@@ -120,7 +119,7 @@ internal static class ChartMotion
             token.ThrowIfCancellationRequested();
             double width = Math.Max(0.01, c.Right - c.Left);
             double target = Math.Min(Math.Max(current, c.Left), c.Right);
-            if (!c.Flick && c.Time <= direction)
+            if (!c.Flick && c.Time <= flickEnd)
             {
                 hand = c;
                 current = target;
@@ -136,7 +135,7 @@ internal static class ChartMotion
                 cost += 1 + Math.Log2(1 + 0.05 / width);
                 // A flick that lands outside a slide held within 25 ms adds a fixed penalty of 2.
                 if (hand is not null && hand.Time >= c.Time - 25 && (target < hand.Left || target > hand.Right)) cost += 2;
-                direction = c.End;
+                flickEnd = c.End;
                 if (c.End > c.Time) target = Math.Clamp(c.Final, 0, 1);
             }
             else hand = c;
@@ -192,7 +191,7 @@ internal static class ChartMotion
     {
         WorkloadPoint[] events = source.OrderBy(e => e.Time).ThenBy(e => e.Cost).ToArray();
         if (events.Length == 0) return new double[1];
-        double[] windows = new double[(int)(events[^1].Time / 1000 / .4) + 1];
+        double[] buckets = new double[(int)(events[^1].Time / 1000 / .4) + 1];
         double value = 0, origin = events[0].Time / 1000;
         foreach (WorkloadPoint workload in events)
         {
@@ -200,9 +199,9 @@ internal static class ChartMotion
             value = value * Math.Pow(.5, (t - origin) / halfLife) + workload.Cost;
             origin = t;
             int index = (int)(t / .4);
-            windows[index] = Math.Max(windows[index], value);
+            buckets[index] = Math.Max(buckets[index], value);
         }
-        return windows;
+        return buckets;
     }
 
     /// <summary>
