@@ -57,7 +57,7 @@ internal sealed class ChartDecoder
         for (uint i = 0; i < noteCount; i++)
         {
             token.ThrowIfCancellationRequested();
-            int offset = checked((int)dataOffset + (int)i * noteStride);
+            int offset = checked(dataOffset + (int)i * noteStride);
             for (int k = 0; k < p.Length; k++)
             {
                 // The first two fields are 64-bit, at offsets 0 and 8. The other eight are 32-bit,

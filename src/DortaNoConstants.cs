@@ -28,10 +28,11 @@ internal sealed class DortaNoConstants : IDisposable
     internal DortaNoConstants(string configDirectory)
     {
         cachePath = Path.Combine(configDirectory, "PotentialSystem", "xingsha-v6-cache.json");
-        byte[] resource = Resource("DortaNoConstants"), model = modelBytes = Resource("DortaNoModel");
+        byte[] resource = Resource("DortaNoConstants");
+        modelBytes = Resource("DortaNoModel");
         // The cache is only trusted when this hash matches. Changing either embedded resource
         // makes old caches be ignored.
-        bundledHash = Convert.ToHexString(SHA256.HashData([.. resource, .. model]));
+        bundledHash = Convert.ToHexString(SHA256.HashData([.. resource, .. modelBytes]));
         using var document = JsonDocument.Parse(resource);
         values = Parse(document.RootElement);
         try

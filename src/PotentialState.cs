@@ -58,10 +58,10 @@ internal sealed class DortaNoModel
             double gamma = kernel.GetProperty( "gamma" ).GetDouble();
             for( int i = 0; i < kernelWeights.Length; i++ )
             {
-                var center_vector = kernelCenters[ i ];
-                if( center_vector.GetArrayLength() != normalized.Length ) throw new System.IO.InvalidDataException( "核中心维度不一致。" );
+                var centerVector = kernelCenters[ i ];
+                if( centerVector.GetArrayLength() != normalized.Length ) throw new System.IO.InvalidDataException( "核中心维度不一致。" );
                 double distance = 0;
-                for( int j = 0; j < normalized.Length; j++ ) distance += System.Math.Pow( normalized[ j ] - center_vector[ j ].GetDouble(), 2 );
+                for( int j = 0; j < normalized.Length; j++ ) distance += System.Math.Pow( normalized[ j ] - centerVector[ j ].GetDouble(), 2 );
                 // Squared distance is divided by the dimension count, so gamma acts on the mean
                 // squared difference per feature. The weighted terms add onto target_mean.
                 kernelDelta += System.Math.Exp( -gamma * distance / normalized.Length ) * kernelWeights[ i ];
@@ -219,12 +219,12 @@ internal sealed class NativePotentialPage : System.IDisposable
 
     private void Layout()
     {
-        var width = widgets.Size;
-        if( width.x <= 0 || width.y <= 0 ) throw new System.InvalidOperationException( "游戏成绩页的原生布局范围不可用。" );
+        var current = widgets.Size;
+        if( current.x <= 0 || current.y <= 0 ) throw new System.InvalidOperationException( "游戏成绩页的原生布局范围不可用。" );
         // Render calls Layout every frame, so placement is redone only when the widget size
         // changes.
-        if( size == width ) return;
-        size = width;
+        if( size == current ) return;
+        size = current;
         // Sizes scale from a 1015-pixel reference height, limited to 0.65–2. For example, 1080
         // pixels gives about 1.064.
         scale = UnityEngine.Mathf.Clamp( size.y / 1015f, .65f, 2f );
@@ -275,7 +275,7 @@ internal sealed class NativePotentialPage : System.IDisposable
         if( measured > width && measured > 0 )
         {
             text.SetFontSize( fontSize * width / measured, FastText.FastText.UpdateType.VERTICES );
-            c2d._PQA( (byte)63 );
+            c2d._PQA( 63 );
             measured = width;
         }
         // align −1 moves the text to the left edge and 1 to the right, by half the free width; 0
@@ -368,8 +368,7 @@ internal sealed class NativePotentialPage : System.IDisposable
         {
             if( scroll != null )
             {
-                var manager = ifapp.Game.UI.Common.UIManager._ftA();
-                manager?._ItA( scroll );
+                ifapp.Game.UI.Common.UIManager._ftA()?._ItA( scroll );
             }
         }
         finally
@@ -458,7 +457,7 @@ internal sealed class NativeScoreLine : System.IDisposable
             go.SetActive( true );
             row._rQA();
             row._RQA();
-            row._PQA( (byte)63 );
+            row._PQA( 63 );
             value = new NativeLabel( scoreTemplate, go.transform, "ChartValue.Text", new UnityEngine.Vector2( .5f, .5f ), ifapp.Game.UI.Common.Constrained2DAlignment.LEFT, UnityEngine.Vector2.zero, fontSize );
         }
         catch
@@ -475,7 +474,7 @@ internal sealed class NativeScoreLine : System.IDisposable
     {
         // After Dispose, calls do nothing.
         if( row == null || value == null ) return;
-        ((UnityEngine.Component)row).gameObject.SetActive( text.Length > 0 );
+        row.gameObject.SetActive( text.Length > 0 );
         if( text.Length == 0 ) return;
         if( value.Set( text, tint ) )
             NativePotentialPage.PlaceLabel( value, UnityEngine.Vector2.zero, 280, fontSize );

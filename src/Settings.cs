@@ -78,7 +78,7 @@ namespace InFalsusMod.Potential
                 }
                 // The selector index is stored as the config value, so indices that are not enum
                 // values are logged and ignored.
-                changed = (Il2CppSystem.Action<UiSettingMultiselectorArrow, int>)new Action<UiSettingMultiselectorArrow, int>((_, index) =>
+                changed = new Action<UiSettingMultiselectorArrow, int>((_, index) =>
                 {
                     if (!Enum.IsDefined(typeof(ChartConstantSource), index))
                     {
@@ -101,7 +101,7 @@ namespace InFalsusMod.Potential
                         Plugin.Logger.LogError($"定数来源切换失败，已释放本次控件：{exception}");
                     }
                 });
-                hovered = (Il2CppSystem.Action<UiSettingMultiselectorArrow, bool>)new Action<UiSettingMultiselectorArrow, bool>((_, _) => { });
+                hovered = new Action<UiSettingMultiselectorArrow, bool>((_, _) => { });
                 // Labels follow enum value order, so index i must equal value i; the enum values
                 // must run 0..n-1.
                 var labels = Enum.GetValues<ChartConstantSource>().Select(value => TextParameters.CreateDirectString(CommunityConstants.DisplayName(value))).ToArray();

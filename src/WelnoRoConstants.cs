@@ -152,8 +152,8 @@ internal sealed class WelnoRoConstants : IDisposable
                 // rejected.
                 byte flag = level.Name switch
                 {
-                    "minimal" => (byte)1, "evolved" => (byte)2,
-                    "ultimate" => (byte)4, "forbidden" => (byte)8, _ => (byte)0
+                    "minimal" => 1, "evolved" => 2,
+                    "ultimate" => 4, "forbidden" => 8, _ => 0
                 };
                 // A constant must be between 0 and 100 with at most one decimal place: 12.3 gives
                 // 123 and passes, while 12.34 gives 123.4 and is rejected.
