@@ -248,8 +248,8 @@ internal sealed class NativePotentialPage : System.IDisposable
         columns = 5;
         // Five 833-unit cards with four 20-unit gaps come to 4245 units across the viewport. For
         // example, a 1800-pixel viewport gives cardScale ≈ 0.424.
-        cardScale = viewportWidth / ( columns * 833 + ( columns - 1 ) * 20 );
-        cardWidth = 833 * cardScale;
+        cardScale = viewportWidth / ( columns * B50Image.CardWidth + ( columns - 1 ) * 20 );
+        cardWidth = B50Image.CardWidth * cardScale;
         BrowserWidgets.PlaceButton( track, Center( scrollLeft, top, trackWidth, viewportHeight ), new UnityEngine.Vector2( trackWidth, viewportHeight ), scale );
         line.Show( UnityEngine.Vector2.zero, new UnityEngine.Vector2( 8 * scale, viewportHeight - 54 * scale ), UnityEngine.Texture2D.whiteTexture, float.NegativeInfinity, float.PositiveInfinity );
         pip.Show( UnityEngine.Vector2.zero, new UnityEngine.Vector2( 26, 54 ) * scale, UnityEngine.Texture2D.whiteTexture, float.NegativeInfinity, float.PositiveInfinity );
@@ -411,7 +411,7 @@ internal sealed class BrowserCard : System.IDisposable
             cover = image;
             coverError = error;
         }
-        graphic.Show( center, new UnityEngine.Vector2( width, 278 * scale ), texture!, -height / 2, height / 2 );
+        graphic.Show( center, new UnityEngine.Vector2( width, B50Image.CardHeight * scale ), texture!, -height / 2, height / 2 );
     }
 
     public void Dispose()

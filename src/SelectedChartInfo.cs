@@ -54,7 +54,7 @@ internal sealed class SelectedChartInfo : System.IDisposable
             mainTexture = Texture2D.whiteTexture, mainTextureScale = Vector2.one, mainTextureOffset = Vector2.zero
         };
         backing.ApplyMaterialRenderTweenAndMaterial(material, animate: false);
-        BrowserWidgets.Place(backing, new Vector2(0f, 0f), new Vector2(Width, Height));
+        BrowserWidgets.Place(backing, Vector2.zero, new Vector2(Width, Height));
         // Six labels, indexed 0 to 5, one for each line that Render sets.
         for (var index = 0; index < 6; index++) labels.Add(new NativeLabel(scene.topBar.text, host.transform, "SelectedChart.Text" + index, new Vector2(.5f, .5f), Constrained2DAlignment.Left));
         }
@@ -88,7 +88,7 @@ internal sealed class SelectedChartInfo : System.IDisposable
         Set(0, $"{PotentialPresentation.Difficulty(key.Difficulty)} · 定数 {PotentialCalculator.FormatConstant(chart.Constant)}", 88f, 2.5f, PotentialPresentation.Color(PotentialPresentation.DifficultyRgb(key.Difficulty)));
         Set(1, played?.Potential is { } potential ? $"PTT {PotentialCalculator.Format(potential)}   #{played.Rank}" : "尚未游玩", 50f, 4f, potentialColor);
         Set(2, played == null ? "打击分数  --" : $"打击分数  {PotentialPresentation.Score(played.Play.Score)}", 9f, 4f, Color.white);
-        Set(3, played == null ? "完成状态  --" : $"完成状态  {PotentialPresentation.Completion(played.Play.ResultClear)}", -28f, 2.5f + .375f, Color.white);
+        Set(3, played == null ? "完成状态  --" : $"完成状态  {PotentialPresentation.Completion(played.Play.ResultClear)}", -28f, 2.875f, Color.white);
         // The record time is shown in local time. A missing time shows as "未知".
         var at = played?.Play.AchievedAt?.ToLocalTime().ToString("yyyy-MM-dd HH:mm") ?? "未知";
         Set(4, played == null ? "最佳纪录时间  --" : $"最佳纪录时间  {at}", -62f, 2.5f, PotentialPresentation.Color(0xC9C2D4u));
@@ -103,7 +103,7 @@ internal sealed class SelectedChartInfo : System.IDisposable
     {
         labels[index].Set(text, color);
         // Text width is 393, which is the panel width of 433 minus 40.
-        NativePotentialPage.PlaceLabel(labels[index], new(0f, y), 433f - 40f, font);
+        NativePotentialPage.PlaceLabel(labels[index], new(0f, y), Width - 40f, font);
     }
 
     /// <summary>
